@@ -24,7 +24,7 @@ using TaleWorlds.MountAndBlade;
 
 namespace DRADATO.WandererRelationships.Example
 {
-    internal sealed class GameHost
+    public sealed class GameHost
     {
         private readonly MBSubModuleBase _module;
         private ConversationManager _conversation;
@@ -92,11 +92,10 @@ namespace DRADATO.WandererRelationships.Example
             return lineIds.All(_conversation.Choose);
         }
 
-        public IEnumerable<string> OfferedLines(Hero hero)
-        {
-            _conversation.Begin(hero);
-            return _conversation.PlayerOptions.Select(sentence => sentence.Id);
-        }
+        /// <summary>
+        /// The ids of the player's lines offered now in the current talk.
+        /// </summary>
+        public IEnumerable<string> OfferedLines => _conversation.PlayerOptions.Select(sentence => sentence.Id);
 
         public void PassDay() => CampaignEvents.DailyTickEvent.Invoke();
 
