@@ -531,12 +531,12 @@ namespace DRADATO.WandererRelationships
             Hero male = Hero.MainHero.IsFemale ? partner : Hero.MainHero;
             // Age floor is the larger of 18 and the game's coming-of-age value; with a
             // coming-of-age of 18 both partners must be at least 18.
-            float youngestFather = Math.Max(18, Campaign.Current.Models.AgeModel.HeroComesOfAge);
+            float minimumParentAge = Math.Max(18, Campaign.Current.Models.AgeModel.HeroComesOfAge);
             if (!female.IsAlive ||
                 !male.IsAlive ||
-                male.Age < youngestFather ||
+                male.Age < minimumParentAge ||
                 female.IsPregnant ||
-                female.Age < youngestFather ||
+                female.Age < minimumParentAge ||
                 female.Age > Settings.MaximumPregnancyAge)
             {
                 Notify("No pregnancy was possible during this private moment.", Colors.Yellow);
