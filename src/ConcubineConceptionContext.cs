@@ -48,8 +48,8 @@ namespace DRADATO.WandererRelationships
             // mother wins. For example, after Begin(A, B) then Begin(A, C), asking for A returns
             // C.
             if (mother != null && _parents != null)
-                foreach (Tuple<Hero, Hero> parent in _parents)
-                    if (ReferenceEquals(mother, parent.Item1)) return parent.Item2;
+                foreach (Tuple<Hero, Hero> pair in _parents)
+                    if (ReferenceEquals(mother, pair.Item1)) return pair.Item2;
             return originalSpouse;
         }
 
