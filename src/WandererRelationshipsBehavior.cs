@@ -10,6 +10,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using MCM.Abstractions.Base.Global;
 using TaleWorlds.CampaignSystem;
 using TaleWorlds.CampaignSystem.Actions;
 using TaleWorlds.CampaignSystem.Conversation;
@@ -50,7 +51,7 @@ namespace DRADATO.WandererRelationships
                 return Campaign.Current != null && _instance?._campaign == Campaign.Current ? _instance : null;
             }
         }
-        internal static McmSettings Settings => global::MCM.Abstractions.Base.Global.GlobalSettings<McmSettings>.Instance ?? DefaultSettings;
+        internal static McmSettings Settings => GlobalSettings<McmSettings>.Instance ?? DefaultSettings;
 
         /// <summary>
         /// Saved hero StringIds in insertion order; SyncData strips blanks and duplicates, and
